@@ -5,6 +5,9 @@ using System.Text.RegularExpressions;
 
 namespace PortalLocalInfo;
 
+public sealed record FixedVolume(string Drive, string Status, ulong? TotalBytes, ulong? FreeBytes, string Source);
+public sealed record FixedVolumes(int SchemaVersion, string Status, FixedVolume[] Volumes);
+
 /// <summary>
 /// Lists drive roots and reports which fixed volumes have readable capacity, all within one shared
 /// time budget in milliseconds.
