@@ -26,7 +26,7 @@ public static class Engine{
  public const string NewHash="95149A6BE999B4BB838789A8A08D9E07D785392712A64E9DCDD4B6AB073A7380";
  public const string PreviousHash="FC9066C2DB6DD5805AA7EEEE66A06B22A04BF8C2478E81A44E1C24AB90794754";
  public const string OldHash="5ACDAF3F7CFAD4D4DCBCF568904D8825A571212926DC2528FCCC03B7D626890A";
- public const string Id="bffdhdiljkdeplggkepckmbehdahmfeo", NativeName="com.selravan.portal.localinfo.enterprise", Update="https://intranet.example:8443/localinfo-extension/update.xml",Home="https://intranet.example/";
+ public const string Id="bffdhdiljkdeplggkepckmbehdahmfeo", NativeName="com.selravan.portal.localinfo.enterprise", Update="https://portal.corp.example:8443/localinfo-extension/update.xml",Home="https://portal.corp.example/";
  public static readonly string Host=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"SelravanPortalLocalInfo");
  public static readonly string Store=StoreAt(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
  public static readonly string LegacyStore=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),"SelravanPortalLocalInfoSetup");

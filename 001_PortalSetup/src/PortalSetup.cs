@@ -41,6 +41,30 @@ namespace PortalSetup
         public string PolicyStatus = "NOT_CHECKED"; public List<string> Evidence = new List<string>();
         public List<PolicyDatum> Policies = new List<PolicyDatum>();
     }
+    /// <summary>
+    /// Windows Installer's product states, as MsiQueryProductState returns them.
+    /// </summary>
+    public static class INSTALLSTATE { public const int ADVERTISED = 1, DEFAULT = 5; }
+    /// <summary>
+    /// One policy registry value: Scope is Machine or User, View Registry64 or Registry32, Kind the
+    /// policy and Name the value's name.
+    /// </summary>
+    public sealed class PolicyDatum { public string Scope, View, Kind, Name, Value; }
+    public sealed class BrowserAction { public string Browser, Status, Message; }
+    /// <summary>
+    /// The rule an ACL broke, for the target and stage that were checked.
+    /// </summary>
+    public sealed class AclEvidence { public string Stage, Path, Sddl, Principal, Rights, ErrorCode; }
+    /// <summary>
+    /// Protocol and InstallerVersion carry the values ValidateReply requires.
+    /// </summary>
+    public sealed class RelayReply
+    {
+        public int Protocol = 1; public string InstallerVersion = "1.3.6";
+        public string Nonce, OriginalSid, Stage, TargetPath, Title, Message, Summary, HostText, BrowserText, ErrorCode;
+        public int SenderPid; public bool? MsiStarted; public int? ChildExitCode;
+        public ExecutionEvidence Execution; public AclEvidence Acl;
+    }
     public sealed class Outcome
     {
         public string Status, Message, Transaction, Plan;
