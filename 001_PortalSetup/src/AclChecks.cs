@@ -26,7 +26,7 @@ namespace PortalSetup
             var e = new AclEvidence { Stage = stage, Path = target, Sddl = sddl };
             RawSecurityDescriptor d;
             try { d = new RawSecurityDescriptor(sddl); } catch (Exception ex) { e.ErrorCode = "ACL_UNREADABLE"; throw new AclFailure(e, ex); }
-            if (d.Owner == null || !Trusted.Contains(d.Owner.Value)) { e.ErrorCode = "ACL_OWNER_UNTRUSTED"; e.Principal = d.Owner == null ? null : d.Owner.Value; throw new AclFailure(e, null); }
+            if (d.Owner == null || !Trusted.Contains(d.Owner.Value)) { e.ErrorCode = "ACL_OWNER_UNTRUSTED"; e.Principal = d.Owner?.Value; throw new AclFailure(e, null); }
             if (d.DiscretionaryAcl == null) { e.ErrorCode = "ACL_DACL_MISSING"; throw new AclFailure(e, null); }
             foreach (var ace in d.DiscretionaryAcl.OfType<QualifiedAce>())
             {
