@@ -371,9 +371,9 @@ public static class Engine{
  static void Save(string folder,string name,object obj){
   NoLinks(folder);
   string path=Path.Combine(folder,name);
-  // The committed file is copied aside under a tick-stamped name first. Copy does not overwrite,
-  // so an existing name with the same stamp throws.
-  if(File.Exists(path))File.Copy(path,Path.Combine(folder,name+"."+DateTime.UtcNow.Ticks+".previous"),false);
+  // The committed file is copied aside under a tick-stamped name with a random part first, so two
+  // saves within one clock tick never share a backup name; Copy does not overwrite.
+  if(File.Exists(path))File.Copy(path,Path.Combine(folder,name+"."+DateTime.UtcNow.Ticks+"-"+Guid.NewGuid().ToString("N")+".previous"),false);
   string temporary=path+"."+Guid.NewGuid().ToString("N")+".tmp";
   // The random temporary name with CreateNew never reuses a file. Flush(true) pushes data to disk
   // before the swap.
