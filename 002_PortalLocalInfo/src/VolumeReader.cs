@@ -82,13 +82,14 @@ public static class VolumeReader
         // used up.
         await Task.WhenAny(all, Task.Delay(Math.Max(0, budget - (int)watch.ElapsedMilliseconds)));
         // A volume whose type query has not finished is left out, but it still makes the result
-        // partial.
+        // partial: completion is taken before the list, so a task ending in between cannot hide it.
+        var finished = jobs.All(j => j.fixedTask.IsCompletedSuccessfully);
         var volumes = jobs.Where(j => j.kind.IsCompletedSuccessfully && j.kind.Result == 3)
             .Select(j => j.fixedTask.IsCompletedSuccessfully
                 ? j.fixedTask.Result
                 : new FixedVolume(j.root[..2], j.fixedTask.IsCompleted ? "readError" : "timeout", null, null, "GetDiskFreeSpaceEx"))
             .ToArray();
-        var complete = jobs.All(j => j.fixedTask.IsCompletedSuccessfully) &&
+        var complete = finished &&
             volumes.All(v => v.Status == "ok");
         return new FixedVolumes(1, complete ? "ok" : "partial", volumes);
     }
