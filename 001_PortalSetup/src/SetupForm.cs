@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace PortalSetup;
@@ -19,7 +24,7 @@ internal sealed class SetupForm : Form
  RelayReply lastFailure;
  internal int ResultExitCode;
  bool busy,autoInstall,consent;HostState state;string checkStage="START",errorSummary="尚無安裝錯誤。";AclEvidence securityFailure;
- PendingReport pendingEvidence;System.Collections.Generic.List<BrowserState> browserEvidence;Outcome hostOutcome;System.Collections.Generic.List<BrowserAction> browserActions;
+ PendingReport pendingEvidence;List<BrowserState> browserEvidence;Outcome hostOutcome;List<BrowserAction> browserActions;
 
  void SaveUserResult(string phase)
  {
@@ -31,7 +36,7 @@ internal sealed class SetupForm : Form
    Directory.CreateDirectory(dir);string file=Path.Combine(dir,DateTime.Now.ToString("yyyyMMdd-HHmmssfff")+"-"+Guid.NewGuid().ToString("N")+".json");
    // msiInvoked comes from the elevated reply when there is one, else from what this process
    // observed. The file is UTF-8 without a BOM.
-   File.WriteAllText(file,Engine.Json.Serialize(new{at=DateTimeOffset.Now.ToString("o"),installerVersion="1.3.6",phase=phase,checkStage=checkStage,summary=errorSummary,hostBefore=state,hostResult=hostOutcome,browsers=browserEvidence,browserActions=browserActions,pending=pendingEvidence,securityFailure=securityFailure,executionIdentity=ExecutionEvidence.Read(sid),relayResult=receivedReply,msiInvoked=receivedReply==null?ElevationRelay.ObservedMsi():receivedReply.MsiStarted}),new System.Text.UTF8Encoding(false));
+   File.WriteAllText(file,Engine.Json.Serialize(new{at=DateTimeOffset.Now.ToString("o"),installerVersion="1.3.6",phase=phase,checkStage=checkStage,summary=errorSummary,hostBefore=state,hostResult=hostOutcome,browsers=browserEvidence,browserActions=browserActions,pending=pendingEvidence,securityFailure=securityFailure,executionIdentity=ExecutionEvidence.Read(sid),relayResult=receivedReply,msiInvoked=receivedReply==null?ElevationRelay.ObservedMsi():receivedReply.MsiStarted}),new UTF8Encoding(false));
    details.Text+="\r\n摘要位置："+file;
   }catch(Exception write)
   {
@@ -80,7 +85,7 @@ internal sealed class SetupForm : Form
     // The exit code comes from the title text. Only the exact completed title gives 0, and every
     // other title gives 2.
     var finalReply=Reply();ResultExitCode=finalReply.Title=="安裝完成"?0:2;
-    try{await System.Threading.Tasks.Task.Run(()=>ElevationRelay.Send(relayNonce,sid,finalReply));busy=false;Close();}
+    try{await Task.Run(()=>ElevationRelay.Send(relayNonce,sid,finalReply));busy=false;Close();}
     catch(Exception send){errorSummary+="\r\n無法回傳原視窗："+send;summary.Text="無法回傳原視窗；本視窗已保留完整摘要，請使用複製錯誤摘要。";details.Text=errorSummary;detailPanel.Visible=true;SaveUserResult("RelayFailure");}
    }
   };FormClosing+=delegate(object sender,FormClosingEventArgs e){if(busy){e.Cancel=true;summary.Text="安裝作業尚未結束，請稍候；不強制終止 Windows Installer。";}};
@@ -93,7 +98,7 @@ internal sealed class SetupForm : Form
   // The stage is chosen in this order: the ACL failure's stage, then the stage of a NeedsIT plan,
   // then the last check stage. ErrorCode is the ACL code, else "MSI=" plus the MSI exit code, else
   // null.
-  AclEvidence acl=securityFailure;return new RelayReply{SenderPid=System.Diagnostics.Process.GetCurrentProcess().Id,OriginalSid=sid,Stage=acl!=null?acl.Stage:state!=null&&state.Plan=="NeedsIT"?state.Stage:checkStage,TargetPath=acl==null?ElevationRelay.CurrentTarget():acl.Path,Title=title.Text,Message=summary.Text,Summary=errorSummary,HostText=host.Text,BrowserText=browsers.Text,MsiStarted=ElevationRelay.ObservedMsi(),ErrorCode=acl!=null?acl.ErrorCode:hostOutcome!=null&&hostOutcome.ExitCode.HasValue?"MSI="+hostOutcome.ExitCode:null,Execution=ExecutionEvidence.Read(sid),Acl=acl};
+  AclEvidence acl=securityFailure;return new RelayReply{SenderPid=Process.GetCurrentProcess().Id,OriginalSid=sid,Stage=acl!=null?acl.Stage:state!=null&&state.Plan=="NeedsIT"?state.Stage:checkStage,TargetPath=acl==null?ElevationRelay.CurrentTarget():acl.Path,Title=title.Text,Message=summary.Text,Summary=errorSummary,HostText=host.Text,BrowserText=browsers.Text,MsiStarted=ElevationRelay.ObservedMsi(),ErrorCode=acl!=null?acl.ErrorCode:hostOutcome!=null&&hostOutcome.ExitCode.HasValue?"MSI="+hostOutcome.ExitCode:null,Execution=ExecutionEvidence.Read(sid),Acl=acl};
  }
  internal void ApplyReply(RelayReply reply)
  {
@@ -105,33 +110,33 @@ internal sealed class SetupForm : Form
  }
  internal string CopySummaryForTest{get{return errorSummary;}}
  internal string VisibleMessageForTest{get{return summary.Text;}}
- async System.Threading.Tasks.Task Check()
+ async Task Check()
  {
   busy=true;install.Enabled=false;
   try
   {
    // checkStage is set before each step so that the catch block reports the step that threw.
    checkStage="HOST_INSPECTION";
-   state=await System.Threading.Tasks.Task.Run(()=>Engine.InspectHost(sid));securityFailure=state.AclFailure;
+   state=await Task.Run(()=>Engine.InspectHost(sid));securityFailure=state.AclFailure;
    checkStage="BROWSER_INSPECTION";
-   var browserStates=await System.Threading.Tasks.Task.Run(()=>BrowserCheck.Inspect(sid));browserEvidence=browserStates;
+   var browserStates=await Task.Run(()=>BrowserCheck.Inspect(sid));browserEvidence=browserStates;
    checkStage="PENDING_INSPECTION";
-   var pending=await System.Threading.Tasks.Task.Run(()=>PendingCheck.Read());pendingEvidence=pending;
+   pendingEvidence=await Task.Run(()=>PendingCheck.Read());
    checkStage="RENDER_RESULT";
    host.Text="Host："+state.Version+" ／ "+state.Family+" ／ "+(state.Healthy?"完整性已核對":"尚需確認")+"；Native："+state.Native;
-   browsers.Text=string.Join("\r\n",System.Linq.Enumerable.Select(browserStates,b=>b.Name+"："+(b.Installed?b.Extension:"未安裝瀏覽器")+"；"+b.Plan))+"\r\n入口網查詢：尚未實測，安裝後請回入口網確認。";
+   browsers.Text=string.Join("\r\n",browserStates.Select(b=>b.Name+"："+(b.Installed?b.Extension:"未安裝瀏覽器")+"；"+b.Plan))+"\r\n入口網查詢：尚未實測，安裝後請回入口網確認。";
    details.Text="產品及元件詳細資訊：\r\n"+Engine.Json.Serialize(new{host=state,browsers=browserStates,pending=pendingEvidence,signing="本候選未簽署；仍須符合公司防護政策",msiInvoked=false});
    errorSummary="LocalInfo Setup 1.3.6 / Host 6.16.4\r\n"+host.Text+"\r\n"+Engine.DescribeHost(state)+"\r\n"+string.Join("\r\n",pendingEvidence.Blocks);
    // With Keep the button only confirms components. Without the extension option it neither
    // elevates nor calls Engine.Install.
    if(state.Plan=="Keep"){title.Text="安裝完成";summary.Text="Host 6.16.4 已安裝且健康，不會重新安裝。請確認上列瀏覽器狀態；必要時聯絡 IT。";install.Text="確認元件";install.Enabled=true;}
-   else if(state.Plan=="Install"||state.Plan=="Upgrade"){title.Text="準備安裝";summary.Text=state.Plan=="Upgrade"?"將保留原版備份，升級 Host 至 6.16.4。":"將安裝入口網查詢所需 Host 6.16.4。";install.Text="安裝";install.Enabled=true;if(pendingEvidence.Status=="NEEDS_REVIEW"){title.Text="需要 IT 協助";summary.Text="Host 尚未安裝／升級："+(pendingEvidence.Error??System.Linq.Enumerable.FirstOrDefault(pendingEvidence.Blocks))+"。明細已保存，不需另跑診斷或反覆重新啟動。";install.Enabled=false;}}
-   else {title.Text="需要 IT 協助";summary.Text=state.Plan=="PreservePilot"?"此電腦為 Pilot 家族，本工具不會混裝 Central。":state.Plan=="NoDowngrade"?"已安裝較新版本，不會自動降版。":"檢查停止："+(System.Linq.Enumerable.FirstOrDefault(state.Problems)??"階段="+state.Stage+"；狀態="+state.Status)+"。沒有執行安裝。";}
+   else if(state.Plan=="Install"||state.Plan=="Upgrade"){title.Text="準備安裝";summary.Text=state.Plan=="Upgrade"?"將保留原版備份，升級 Host 至 6.16.4。":"將安裝入口網查詢所需 Host 6.16.4。";install.Text="安裝";install.Enabled=true;if(pendingEvidence.Status=="NEEDS_REVIEW"){title.Text="需要 IT 協助";summary.Text="Host 尚未安裝／升級："+(pendingEvidence.Error??pendingEvidence.Blocks.FirstOrDefault())+"。明細已保存，不需另跑診斷或反覆重新啟動。";install.Enabled=false;}}
+   else {title.Text="需要 IT 協助";summary.Text=state.Plan=="PreservePilot"?"此電腦為 Pilot 家族，本工具不會混裝 Central。":state.Plan=="NoDowngrade"?"已安裝較新版本，不會自動降版。":"檢查停止："+(state.Problems.FirstOrDefault()??"階段="+state.Stage+"；狀態="+state.Status)+"。沒有執行安裝。";}
   }catch(Exception ex){title.Text="需要 IT 協助";summary.Text="檢查未完成，沒有安裝。";details.Text=ex.ToString();lastFailure=ElevationRelay.Failure(sid,checkStage,ElevationRelay.CurrentTarget(),ex,ElevationRelay.ObservedMsi());errorSummary=lastFailure.Summary;summary.Text="檢查階段="+checkStage+"："+ex.GetBaseException().Message+"。沒有執行安裝。";}
   finally{SaveUserResult("CheckOnly");if(title.Text=="需要 IT 協助")ResultExitCode=2;busy=false;}
  }
 
- async System.Threading.Tasks.Task Install()
+ async Task Install()
  {
   // This guard stops a second run from the auto-install path or a repeated click while one is
   // active.
@@ -149,8 +154,8 @@ internal sealed class SetupForm : Form
     // The child is started through the runas verb with "--elevated", the SID, the mode and the
     // relay token, and is waited on for up to 720000 ms, or 12 minutes. Its reply is applied as
     // this window's result, and nothing is relaunched automatically.
-    var nonce=await ElevationRelay.Run(sid,n=>System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Application.ExecutablePath,"--elevated "+sid+" "+(selected?"local-extension":"host-only")+" "+n){UseShellExecute=true,Verb="runas"}),720000);
-    var reply=nonce;ApplyReply(reply);SaveUserResult("ElevatedResult");
+    var reply=await ElevationRelay.Run(sid,n=>Process.Start(new ProcessStartInfo(Application.ExecutablePath,"--elevated "+sid+" "+(selected?"local-extension":"host-only")+" "+n){UseShellExecute=true,Verb="runas"}),720000);
+    ApplyReply(reply);SaveUserResult("ElevatedResult");
    }
    finally{busy=false;close.Enabled=true;}
    return;
@@ -164,7 +169,7 @@ internal sealed class SetupForm : Form
    if(state.Plan=="Keep"&&!selected)outcome=new Outcome{Status="Complete",Message="Host 已安裝且健康，未重新安裝。",Before=state,After=state,Plan="Keep"};
    else
    {
-    outcome=await System.Threading.Tasks.Task.Run(()=>Engine.Install(sid));
+    outcome=await Task.Run(()=>Engine.Install(sid));
    }
    hostOutcome=outcome;
    securityFailure=outcome.AclFailure;
@@ -178,22 +183,22 @@ internal sealed class SetupForm : Form
      {
       Engine.ProtectDirectory(Engine.Store);outcome.Transaction=Path.Combine(Engine.Store,Guid.NewGuid().ToString("D"));Engine.ProtectDirectory(outcome.Transaction);
      }
-     browserActions=await System.Threading.Tasks.Task.Run(()=>BrowserCheck.AddLocalRequests(sid,outcome.Transaction));
+     browserActions=await Task.Run(()=>BrowserCheck.AddLocalRequests(sid,outcome.Transaction));
     }catch(Exception browserError)
     {
      // A browser-stage exception becomes a BROWSER_NEEDS_IT action. The actionRequired check then
      // turns the result into "needs IT" instead of losing the error.
-     browserActions=new System.Collections.Generic.List<BrowserAction>{new BrowserAction{Browser="Browser stage",Status="BROWSER_NEEDS_IT",Message=browserError.GetBaseException().Message}};
+     browserActions=new List<BrowserAction>{new BrowserAction{Browser="Browser stage",Status="BROWSER_NEEDS_IT",Message=browserError.GetBaseException().Message}};
     }
    }
-   var after=await System.Threading.Tasks.Task.Run(()=>BrowserCheck.Inspect(sid));browserEvidence=after;
+   var after=await Task.Run(()=>BrowserCheck.Inspect(sid));browserEvidence=after;
    host.Text="Host："+(outcome.After==null?"未確認":outcome.After.Version)+"；Native："+(outcome.After==null?"未確認":outcome.After.Native)+"；安裝結果："+outcome.Status;
    // Only installed browsers count. Missing files, a conflict, an error or an UNKNOWN_REVIEW
    // policy need action.
-   bool actionRequired=System.Linq.Enumerable.Any(after,b=>b.Installed&&(!b.FilesPresent||b.Conflict||b.Error!=null||b.PolicyStatus=="UNKNOWN_REVIEW"))||(browserActions!=null&&System.Linq.Enumerable.Any(browserActions,a=>a.Status=="BROWSER_NEEDS_IT"||a.Status=="UNCHANGED_RECHECK_REQUIRED"));
+   bool actionRequired=after.Any(b=>b.Installed&&(!b.FilesPresent||b.Conflict||b.Error!=null||b.PolicyStatus=="UNKNOWN_REVIEW"))||(browserActions!=null&&browserActions.Any(a=>a.Status=="BROWSER_NEEDS_IT"||a.Status=="UNCHANGED_RECHECK_REQUIRED"));
    title.Text=outcome.Status=="Complete"&&!actionRequired?"安裝完成":"需要 IT 協助";
    summary.Text=outcome.Message+(outcome.AclFailure==null?"":" "+outcome.Error)+(actionRequired?" Host 與擴充功能狀態不同；請依下列提示完成瀏覽器元件。":"")+" 入口網查詢仍需由使用者主動確認。";
-   browsers.Text=string.Join("\r\n",System.Linq.Enumerable.Select(after,b=>b.Name+"："+b.Extension+"；"+b.Plan));
+   browsers.Text=string.Join("\r\n",after.Select(b=>b.Name+"："+b.Extension+"；"+b.Plan));
    details.Text=Engine.Json.Serialize(new{hostResult=outcome,browsers=after,browserActions=browserActions,pending=pendingEvidence});
    errorSummary="LocalInfo Setup 1.3.6 / Host 6.16.4\r\nHost 狀態="+outcome.Status+"；MSI退出碼="+outcome.ExitCode+"\r\n"+outcome.Message+"\r\n"+outcome.Error+"\r\n"+browsers.Text+"\r\n日誌="+outcome.Transaction;
    if(outcome.Status=="Complete"||outcome.Status=="RestartRequired")install.Text="已處理";
