@@ -50,7 +50,7 @@ namespace PortalSetup
         /// The reply must echo this run's nonce, caller SID and child PID; a reply built for
         /// another launch fails here.
         /// </summary>
-        internal static void ValidateReply(RelayReply r, string nonce, string sid, int expectedPid) { if (r == null || r.Protocol != 1 || r.InstallerVersion != "1.3.6" || r.Nonce != nonce || r.OriginalSid != sid || r.SenderPid != expectedPid || string.IsNullOrEmpty(r.Summary)) throw new InvalidDataException("提升程序回覆身分或格式不符；MSI狀態UNKNOWN"); }
+        internal static void ValidateReply(RelayReply r, string nonce, string sid, int expectedPid) { if (r == null || r.Protocol != 1 || r.InstallerVersion != Engine.Version || r.Nonce != nonce || r.OriginalSid != sid || r.SenderPid != expectedPid || string.IsNullOrEmpty(r.Summary)) throw new InvalidDataException("提升程序回覆身分或格式不符；MSI狀態UNKNOWN"); }
         internal static NamedPipeServerStream Server(string nonce, string sid)
         {
             if (!ValidNonce(nonce)) throw new ArgumentException("Invalid relay nonce");

@@ -21,8 +21,8 @@ public static class Engine{
  public const string OldCode="{84C93162-E5B0-4023-9387-41322319BBDA}",NewCode="{0C08A495-D7E2-422D-A3F7-B6C1EED3030F}";
  public const string PreviousCode="{5AA33566-1BE0-43C3-BF80-8B1327C67D83}";
  public const string Upgrade="{14ED1048-CC3D-47FA-9A8D-BA6041481CAA}";
- static readonly string[] Families=new[]{"{14ED1048-CC3D-47FA-9A8D-BA6041481CAA}","{86B884FA-4931-4961-9915-FBEE91A05D46}","{CC18AC30-3E03-48C2-950D-6FDB14114868}"};
- static readonly string[] Reserved=new[]{"{84C93162-E5B0-4023-9387-41322319BBDA}","{5AA33566-1BE0-43C3-BF80-8B1327C67D83}","{0C08A495-D7E2-422D-A3F7-B6C1EED3030F}","{C07D4B07-CDBF-48EE-914D-C4679A6E5592}","{93D5ED5D-441B-4745-B5A1-BE73DC239E4C}","{B404EAD7-5567-4C6C-95A3-8284D2AA00DA}","{A07FF42C-C9CC-41FC-BF88-DC9A4745CD4E}","{AB647C20-90B0-4CA9-A62A-313D764DFA78}","{3D7DBD46-6A9F-4D92-AC8E-0BED52CFECA2}"};
+ static readonly string[] Families=new[]{Upgrade,"{86B884FA-4931-4961-9915-FBEE91A05D46}","{CC18AC30-3E03-48C2-950D-6FDB14114868}"};
+ static readonly string[] Reserved=new[]{OldCode,PreviousCode,NewCode,"{C07D4B07-CDBF-48EE-914D-C4679A6E5592}","{93D5ED5D-441B-4745-B5A1-BE73DC239E4C}","{B404EAD7-5567-4C6C-95A3-8284D2AA00DA}","{A07FF42C-C9CC-41FC-BF88-DC9A4745CD4E}","{AB647C20-90B0-4CA9-A62A-313D764DFA78}","{3D7DBD46-6A9F-4D92-AC8E-0BED52CFECA2}"};
  public const string NewHash="95149A6BE999B4BB838789A8A08D9E07D785392712A64E9DCDD4B6AB073A7380";
  public const string PreviousHash="FC9066C2DB6DD5805AA7EEEE66A06B22A04BF8C2478E81A44E1C24AB90794754";
  public const string OldHash="5ACDAF3F7CFAD4D4DCBCF568904D8825A571212926DC2528FCCC03B7D626890A";
@@ -134,12 +134,12 @@ public static class Engine{
  static string MachineInfo(string code,string name){
   // A null buffer only asks for the size. Context 4 is the MACHINE install context, which is why
   // the SID argument must be null.
-  uint n=0;var r=MsiGetProductInfoEx(code,null,4,name,null,ref n);
+  uint n=0;var r=MsiGetProductInfoEx(code,null,WindowsInstallerSources.Machine,name,null,ref n);
   // ERROR_SUCCESS or ERROR_MORE_DATA proves the property exists at MACHINE.
   if(r!=0&&r!=234)throw new Win32Exception((int)r,"ProductCode="+code+"；Context=MACHINE；欄位="+name);
   // The first call reports the length without the terminator, so the buffer and the size passed
   // both add one. A value of "6.16.4" reports n=6, and the second call passes 7.
-  var b=new StringBuilder((int)n+1);n++;r=MsiGetProductInfoEx(code,null,4,name,b,ref n);
+  var b=new StringBuilder((int)n+1);n++;r=MsiGetProductInfoEx(code,null,WindowsInstallerSources.Machine,name,b,ref n);
   if(r!=0)throw new Win32Exception((int)r,"ProductCode="+code+"；Context=MACHINE；欄位="+name);
   return b.ToString();
  }
@@ -159,7 +159,7 @@ public static class Engine{
   Require(machine==p.State,"產品狀態／安裝情境不一致："+p.Code+" Query="+p.State+" MACHINE="+machine);
   // 1 is advertised and 5 is the default full install. Absent, broken or other states are
   // rejected.
-  Require(machine==1||machine==5,"產品不是 advertised 或完整 installed："+p.Code+" State="+machine);
+  Require(machine==INSTALLSTATE.ADVERTISED||machine==INSTALLSTATE.DEFAULT,"產品不是 advertised 或完整 installed："+p.Code+" State="+machine);
   // Fail closed until a safe transform-file archive exists. This prevents a
   // safety cleanup from mutating a registered MSI transform source.
   p.Transforms=read("Transforms");
@@ -167,7 +167,7 @@ public static class Engine{
  }
 
  internal static void ReadAdvertised(Product p,Func<string,string> read,Func<bool> centralMember){
-  Require(p.State==1&&p.Context=="MACHINE"&&p.ContextState==1,"advertised 安裝情境不符");
+  Require(p.State==INSTALLSTATE.ADVERTISED&&p.Context=="MACHINE"&&p.ContextState==INSTALLSTATE.ADVERTISED,"advertised 安裝情境不符");
   // Advertised MSI state does not reliably expose all full-install
   // properties. Use only MACHINE-level advertised identity fields and keep
   // LocalPackage/ProductVersion/VersionString as not applicable. No source is
@@ -193,10 +193,10 @@ public static class Engine{
   var all=products.ToArray();
   // Every related product must have inspected without error. An advertised one passes only if
   // ReadAdvertised verified it.
-  Require(all.All(p=>p.Error==null&&(p.State==5||(p.State==1&&p.AdvertisedVerified))),"仍有未完整核對的相關產品");
+  Require(all.All(p=>p.Error==null&&(p.State==INSTALLSTATE.DEFAULT||(p.State==INSTALLSTATE.ADVERTISED&&p.AdvertisedVerified))),"仍有未完整核對的相關產品");
   // Advertised products are accepted as inventory but are not returned as active. The Install path
   // therefore requires the product list to be empty.
-  var active=all.Where(p=>p.State==5).ToArray();
+  var active=all.Where(p=>p.State==INSTALLSTATE.DEFAULT).ToArray();
   // More than one active product is a real conflict and must never be
   // hidden by choosing the first product in enumeration order.
   Require(active.Length<=1,"同時發現多個已安裝 LocalInfo 產品，不自動移除");
@@ -281,12 +281,12 @@ public static class Engine{
     try{
      s.Stage="PRODUCT_CONTEXT";CheckProductContext(product,name=>MachineInfo(code,name));
      // Advertised products stop here. They have no LocalPackage or VersionString to check.
-     if(product.State==1){s.Stage="ADVERTISED_IDENTITY";ReadAdvertised(product,name=>MachineInfo(code,name),()=>InFamily(code,Upgrade));continue;}
-     s.Stage="PRODUCT_PROPERTIES";product.Name=MachineInfo(code,"ProductName");product.Version=MachineInfo(code,"VersionString");if(product.State==5)s.Version=product.Version;
+     if(product.State==INSTALLSTATE.ADVERTISED){s.Stage="ADVERTISED_IDENTITY";ReadAdvertised(product,name=>MachineInfo(code,name),()=>InFamily(code,Upgrade));continue;}
+     s.Stage="PRODUCT_PROPERTIES";product.Name=MachineInfo(code,"ProductName");product.Version=MachineInfo(code,"VersionString");if(product.State==INSTALLSTATE.DEFAULT)s.Version=product.Version;
      product.Cache=MachineInfo(code,"LocalPackage");s.Stage="CACHED_MSI_IDENTITY";var identity=MsiIdentity(product.Cache);product.CacheHash=HashFile(product.Cache);
      string upgrade=identity["UpgradeCode"];
      product.Family=upgrade.Equals(Upgrade,StringComparison.OrdinalIgnoreCase)?"Central":upgrade.Equals(Families[1],StringComparison.OrdinalIgnoreCase)?"Pilot1":upgrade.Equals(Families[2],StringComparison.OrdinalIgnoreCase)?"Pilot2":"Unknown";
-     s.Stage="FAMILY_IDENTITY";Require(identity["ProductCode"].Equals(code,StringComparison.OrdinalIgnoreCase)&&identity["ProductVersion"]==product.Version&&identity["ALLUSERS"]=="1"&&identity["Template"].StartsWith("x64;"),"產品與 MSI 身分不一致");Require(product.Family!="Unknown","未知 LocalInfo 產品家族");if(product.State==5)s.Family=product.Family;
+     s.Stage="FAMILY_IDENTITY";Require(identity["ProductCode"].Equals(code,StringComparison.OrdinalIgnoreCase)&&identity["ProductVersion"]==product.Version&&identity["ALLUSERS"]=="1"&&identity["Template"].StartsWith("x64;"),"產品與 MSI 身分不一致");Require(product.Family!="Unknown","未知 LocalInfo 產品家族");if(product.State==INSTALLSTATE.DEFAULT)s.Family=product.Family;
     }catch(Exception error){product.Error=error.ToString();InspectionFailure(s,new InvalidOperationException("ProductCode="+code+"，Name="+product.Name+"，State="+product.State,error));}
    }
    // Any product failure stops the run before an active product or plan is chosen.
@@ -352,7 +352,7 @@ public static class Engine{
   Require(Regex.IsMatch(sid,"^S-1-5-21-\\d+-\\d+-\\d+-\\d+$"),"原使用者 SID 不明");
   string manifest=Path.Combine(Host,"native-host.json");
   foreach(var view in new[]{RegistryView.Registry32,RegistryView.Registry64})foreach(var b in new[]{@"Microsoft\Edge",@"Google\Chrome","Chromium"}){
-   string browser=@"SOFTWARE\"+b+@"\NativeMessagingHosts\com.selravan.portal.localinfo.enterprise";
+   string browser=@"SOFTWARE\"+b+@"\NativeMessagingHosts\"+NativeName;
    using(var machine=RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,view))using(var key=machine.OpenSubKey(browser)){
     // A missing machine key is allowed except in the 64-bit view for Edge and Chrome. A present
     // key must hold only the default value pointing at the Host manifest.
@@ -365,7 +365,7 @@ public static class Engine{
   var manifestData=Json.Deserialize<Dictionary<string,object>>(File.ReadAllText(manifest));
   var origins=((System.Collections.IEnumerable)manifestData["allowed_origins"]).Cast<object>().ToArray();
   // Exactly one allowed origin, and it must be this extension Id.
-  Require((string)manifestData["name"]==NativeName&&origins.Length==1&&(string)origins[0]=="chrome-extension://bffdhdiljkdeplggkepckmbehdahmfeo/","Native manifest 允許來源不符");
+  Require((string)manifestData["name"]==NativeName&&origins.Length==1&&(string)origins[0]=="chrome-extension://"+Id+"/","Native manifest 允許來源不符");
  }
 
  static void Save(string folder,string name,object obj){

@@ -60,7 +60,7 @@ namespace PortalSetup
     /// </summary>
     public sealed class RelayReply
     {
-        public int Protocol = 1; public string InstallerVersion = "1.3.6";
+        public int Protocol = 1; public string InstallerVersion = Engine.Version;
         public string Nonce, OriginalSid, Stage, TargetPath, Title, Message, Summary, HostText, BrowserText, ErrorCode;
         public int SenderPid; public bool? MsiStarted; public int? ChildExitCode;
         public ExecutionEvidence Execution; public AclEvidence Acl;
@@ -83,7 +83,7 @@ namespace PortalSetup
         /// Version defaults to the same "1.3.6" that ValidateReply expects in a reply's
         /// InstallerVersion.
         /// </summary>
-        public string Version = "1.3.6", Machine, CallerSid, Phase, Plan, OldRootAcl;
+        public string Version = Engine.Version, Machine, CallerSid, Phase, Plan, OldRootAcl;
         public HostState Before; public string[] BackupFiles; public int? ExitCode;
         public bool MsiInvoked; public string MsiLog, ArgumentLine;
         public PendingReport Pending; public MsiLogEvidence LogReview; public AclEvidence AclFailure; public ExecutionEvidence Execution;

@@ -10,12 +10,12 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using PortalSetup;
 namespace PortalSetup { public static class PolicyCheck {
-public static bool CompanySource(string value) { return value == "https://portal.corp.example:8443/localinfo-extension/update.xml" || value == "https://portal.corp.example/localinfo-extension/update.xml"; }
+public static bool CompanySource(string value) { return value == Engine.Update || value == "https://portal.corp.example/localinfo-extension/update.xml"; }
 /// <summary>
 /// Forcelist values take the form id;url, and the part after the semicolon must equal one of the
 /// two company URLs exactly.
 /// </summary>
-static bool CompanyRequest(string value) { return value.StartsWith("bffdhdiljkdeplggkepckmbehdahmfeo;", StringComparison.Ordinal) && CompanySource(value.Substring("bffdhdiljkdeplggkepckmbehdahmfeo".Length + 1)); }
+static bool CompanyRequest(string value) { return value.StartsWith(Engine.Id+";", StringComparison.Ordinal) && CompanySource(value.Substring(Engine.Id.Length + 1)); }
 static PolicyDatum[] Effective(BrowserState s, string kind) {
  var q=s.Policies.Where(p=>p.Kind==kind);
  // Returns only the first scope/view group holding any row of this kind, in the order Machine/64,
@@ -35,7 +35,7 @@ public static void Classify(BrowserState s) {
  s.Evidence.Add("Registry evidence only: Machine before User, 64 before 32 per policy; browser/cloud effective state NOT_VERIFIED");
  foreach(var p in s.Policies) s.Evidence.Add(p.Scope+"/"+p.View+"/"+p.Kind+"/"+p.Name+"="+p.Value);
  var issues=new List<string>(); bool unknown=false;
- var forceDef=Effective(s,"ExtensionInstallForcelist").Where(p=>p.Value=="bffdhdiljkdeplggkepckmbehdahmfeo" || p.Value.StartsWith("bffdhdiljkdeplggkepckmbehdahmfeo;", StringComparison.Ordinal)).ToArray();
+ var forceDef=Effective(s,"ExtensionInstallForcelist").Where(p=>p.Value==Engine.Id || p.Value.StartsWith(Engine.Id+";", StringComparison.Ordinal)).ToArray();
  s.ExactForce=forceDef.Any(p=>CompanyRequest(p.Value));
  bool differentSource=forceDef.Any(p=>!CompanyRequest(p.Value));
  var settingsRows=Effective(s,"ExtensionSettings");
@@ -46,7 +46,7 @@ public static void Classify(BrowserState s) {
    Dictionary<string,object> entry=null, def=null; object v;
    if(map.TryGetValue("*",out v)) def=Map(v);
    // A key may list several comma-separated ids, and each one is trimmed before comparing.
-   var ids=map.Where(p=>p.Key.Split(',').Any(id=>id.Trim()=="bffdhdiljkdeplggkepckmbehdahmfeo")).ToArray();
+   var ids=map.Where(p=>p.Key.Split(',').Any(id=>id.Trim()==Engine.Id)).ToArray();
    Engine.Require(ids.Length<=1,"本工具 ExtensionSettings 重複");
    if(ids.Length==1) entry=Map(ids[0].Value);
    string mode=entry==null?null:Text(entry,"installation_mode");
@@ -71,8 +71,8 @@ public static void Classify(BrowserState s) {
  if(Effective(s,"ExpandedExtensionSettings").Length>0) unknown=true;
  if(differentSource) issues.Add("ExtensionInstallForcelist 本工具更新來源不同或缺少來源");
  // A "*" block also counts. An exact force or an allowlist entry for the id exempts it.
- if(Effective(s,"ExtensionInstallBlocklist").Any(p=>p.Value=="bffdhdiljkdeplggkepckmbehdahmfeo" || p.Value=="*") && !s.ExactForce && !Has(Effective(s,"ExtensionInstallAllowlist"),"bffdhdiljkdeplggkepckmbehdahmfeo")) issues.Add("ExtensionInstallBlocklist 禁止本工具且無部署／允許例外");
- if(Effective(s,"NativeMessagingBlocklist").Any(p=>p.Value=="com.selravan.portal.localinfo.enterprise" || p.Value=="*") && !Has(Effective(s,"NativeMessagingAllowlist"),"com.selravan.portal.localinfo.enterprise")) issues.Add("NativeMessagingBlocklist 禁止本 Host 且無允許例外");
+ if(Effective(s,"ExtensionInstallBlocklist").Any(p=>p.Value==Engine.Id || p.Value=="*") && !s.ExactForce && !Has(Effective(s,"ExtensionInstallAllowlist"),Engine.Id)) issues.Add("ExtensionInstallBlocklist 禁止本工具且無部署／允許例外");
+ if(Effective(s,"NativeMessagingBlocklist").Any(p=>p.Value==Engine.NativeName || p.Value=="*") && !Has(Effective(s,"NativeMessagingAllowlist"),Engine.NativeName)) issues.Add("NativeMessagingBlocklist 禁止本 Host 且無允許例外");
  // Any Cloud* or *Enrollment* policy with a value other than "0" means registry evidence may not
  // be the effective state.
  if(s.Policies.Any(p=>(p.Kind.StartsWith("Cloud") || p.Kind.Contains("Enrollment")) && p.Value!="0")) unknown=true;

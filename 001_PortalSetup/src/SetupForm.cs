@@ -36,7 +36,7 @@ internal sealed class SetupForm : Form
    Directory.CreateDirectory(dir);string file=Path.Combine(dir,DateTime.Now.ToString("yyyyMMdd-HHmmssfff")+"-"+Guid.NewGuid().ToString("N")+".json");
    // msiInvoked comes from the elevated reply when there is one, else from what this process
    // observed. The file is UTF-8 without a BOM.
-   File.WriteAllText(file,Engine.Json.Serialize(new{at=DateTimeOffset.Now.ToString("o"),installerVersion="1.3.6",phase=phase,checkStage=checkStage,summary=errorSummary,hostBefore=state,hostResult=hostOutcome,browsers=browserEvidence,browserActions=browserActions,pending=pendingEvidence,securityFailure=securityFailure,executionIdentity=ExecutionEvidence.Read(sid),relayResult=receivedReply,msiInvoked=receivedReply==null?ElevationRelay.ObservedMsi():receivedReply.MsiStarted}),new UTF8Encoding(false));
+   File.WriteAllText(file,Engine.Json.Serialize(new{at=DateTimeOffset.Now.ToString("o"),installerVersion=Engine.Version,phase=phase,checkStage=checkStage,summary=errorSummary,hostBefore=state,hostResult=hostOutcome,browsers=browserEvidence,browserActions=browserActions,pending=pendingEvidence,securityFailure=securityFailure,executionIdentity=ExecutionEvidence.Read(sid),relayResult=receivedReply,msiInvoked=receivedReply==null?ElevationRelay.ObservedMsi():receivedReply.MsiStarted}),new UTF8Encoding(false));
    details.Text+="\r\n摘要位置："+file;
   }catch(Exception write)
   {
