@@ -143,22 +143,19 @@ namespace PortalSetup
         public static PatchEvidence ReadPatch(string path)
         {
             var e = new PatchEvidence { Path = path };
-            object installer = null, db = null;
+            dynamic installer = null, db = null;
             try
             {
                 Engine.NoLinks(path); e.Exists = File.Exists(path); Engine.Require(e.Exists, "MSP 不存在，不能用不存在推定安全");
                 Engine.SafeSddl(Engine.FileAcl(path), 852310, path, "PENDING_MSP");
                 e.Hash = Engine.HashFile(path);
                 installer = Activator.CreateInstance(Type.GetTypeFromProgID("WindowsInstaller.Installer"));
-                dynamic dyn = installer;
                 // Update count 0 opens the summary stream read-only. Property 2 is Title and 7 is
                 // Template, which for a patch lists target ProductCodes separated by semicolons.
-                db = dyn.SummaryInformation(path, 0);
-                dynamic dynDb = db;
-                e.Title = (string)dynDb.Property[2];
-                e.Template = (string)dynDb.Property[7];
-                string[] templateTokens = (e.Template ?? "").Split(';');
-                string[] targetCodes = templateTokens.Where(x => !string.IsNullOrWhiteSpace(x)).ToArray();
+                db = installer.SummaryInformation(path, 0);
+                e.Title = (string)db.Property[2];
+                e.Template = (string)db.Property[7];
+                string[] targetCodes = (e.Template ?? "").Split(';').Where(x => !string.IsNullOrWhiteSpace(x)).ToArray();
                 Engine.Require(targetCodes.Length > 0 && targetCodes.Length <= 256, "MSP 目標清單缺少或超限");
                 Guid parsedGuid;
                 foreach (string code in targetCodes) Engine.Require(Guid.TryParseExact(code, "B", out parsedGuid), "MSP Template Summary 不是完整 ProductCode 清單");
