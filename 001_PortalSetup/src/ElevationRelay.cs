@@ -55,9 +55,9 @@ namespace PortalSetup
         {
             if (!ValidNonce(nonce)) throw new ArgumentException("Invalid relay nonce");
             // Inherited rules are dropped, so only the three principals below can open the pipe.
-            var security = new System.IO.Pipes.PipeSecurity(); security.SetAccessRuleProtection(true, false); security.SetOwner(new SecurityIdentifier(sid));
+            var security = new PipeSecurity(); security.SetAccessRuleProtection(true, false); security.SetOwner(new SecurityIdentifier(sid));
             string[] allowed = new string[] { sid, "S-1-5-18", "S-1-5-32-544" };
-            foreach (string principal in allowed) security.AddAccessRule(new System.IO.Pipes.PipeAccessRule(new SecurityIdentifier(principal), System.IO.Pipes.PipeAccessRights.ReadWrite, AccessControlType.Allow));
+            foreach (string principal in allowed) security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(principal), PipeAccessRights.ReadWrite, AccessControlType.Allow));
             // A maximum of one instance means a second server on the same name fails instead of
             // sharing the channel.
             return new NamedPipeServerStream("SelravanLocalInfo-" + nonce, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 65536, security);

@@ -85,10 +85,10 @@ public static void Classify(BrowserState s) {
 static class Program { [STAThread] static int Main(string[] args) {
  // Computed outside the try so the failure path can still relay. It is null unless the elevated
  // form carries a valid nonce.
- string sid=System.Security.Principal.WindowsIdentity.GetCurrent().User.Value, nonce=args.Length==4 && args[0]=="--elevated" && ElevationRelay.ValidNonce(args[3])?args[3]:null;
+ string sid=WindowsIdentity.GetCurrent().User.Value, nonce=args.Length==4 && args[0]=="--elevated" && ElevationRelay.ValidNonce(args[3])?args[3]:null;
  try {
   bool el=args.Length==4 && args[0]=="--elevated";
-  if(el) { if(!Engine.Admin() || !System.Text.RegularExpressions.Regex.IsMatch(args[1], "^S-1-5-21-\\d+-\\d+-\\d+-\\d+$") || (args[2]!="host-only" && args[2]!="local-extension") || nonce==null) throw new InvalidOperationException("啟動參數或管理員授權不符，尚未安裝。"); sid=args[1]; }
+  if(el) { if(!Engine.Admin() || !Regex.IsMatch(args[1], "^S-1-5-21-\\d+-\\d+-\\d+-\\d+$") || (args[2]!="host-only" && args[2]!="local-extension") || nonce==null) throw new InvalidOperationException("啟動參數或管理員授權不符，尚未安裝。"); sid=args[1]; }
   else if(args.Length!=0) throw new InvalidOperationException("不支援的參數，尚未安裝。");
   Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
   var app=new SetupForm(sid,el,el && args[2]=="local-extension",nonce,null); Application.Run(app); return app.ResultExitCode;
