@@ -11,7 +11,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
-using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Win32;
 using System.Web.Script.Serialization;
 

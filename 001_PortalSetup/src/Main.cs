@@ -1,21 +1,13 @@
 using System;
 using System.Collections.Generic;
-using System.Collections;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
-using System.Net.Security;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
-using System.Security.Policy;
 using System.Security.Principal;
 using System.ComponentModel;
-using Microsoft.Win32;
 using System.Linq;
-using System.Web.Script.Serialization;
-using System.Runtime.CompilerServices;
 namespace PortalSetup {
     /// <summary>
     /// Per-product record of the written source. The ApiCalls list is shared with the tracing API,

@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
-using Microsoft.Win32;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using PortalSetup;
 namespace PortalSetup { public static class PolicyCheck {

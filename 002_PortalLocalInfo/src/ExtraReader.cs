@@ -2,8 +2,6 @@ using Microsoft.Win32;
 using System.Globalization;
 using System.Management;
 using System.Runtime.InteropServices;
-using IOPath=System.IO.Path;
-using System.Text.Json;
 namespace PortalLocalInfo;
 public static class ExtraReader{
 public const int BudgetMs=2500;[DllImport("kernel32.dll",SetLastError=true)]static extern bool GetPhysicallyInstalledSystemMemory(out ulong memoryInKilobytes);[DllImport("kernel32.dll",CharSet=CharSet.Unicode)]static extern bool GetDiskFreeSpaceEx(string? root,out ulong available,out ulong total,out ulong free);[DllImport("kernel32.dll",CharSet=CharSet.Unicode)]static extern uint GetDriveType(string? root);

@@ -1,8 +1,5 @@
 using Microsoft.Win32;
-using System.Management;
-using System.Runtime.InteropServices;
 using IOPath=System.IO.Path;
-using System.Text.Json;
 namespace PortalLocalInfo;
 public sealed record OfficeProduct(string Name,string Version,string Architecture,string Kind,string Source);
 /// <summary>
