@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using PortalLocalInfo;
 
 internal sealed record HostConfig(string[] AllowedOrigins);
 
@@ -13,16 +14,16 @@ static class Program
       // reading the request and writing the reply, not Collect.
       using var watchdog = new Timer(_ => Environment.Exit(22), null, TimeSpan.FromSeconds(8), Timeout.InfiniteTimeSpan);
       // Diagnostic mode skips the origin check and prints straight to the console.
-      if (args.Length == 1 && args[0] == "--inspect") {Console.WriteLine(JsonSerializer.Serialize(await Collect(), PortalLocalInfo.Protocol.Json));return;}
-      var cfg = JsonSerializer.Deserialize<HostConfig>(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "approved-extensions.json")), PortalLocalInfo.Protocol.Json) ?? throw new InvalidDataException();
+      if (args.Length == 1 && args[0] == "--inspect") {Console.WriteLine(JsonSerializer.Serialize(await Collect(), Protocol.Json));return;}
+      var cfg = JsonSerializer.Deserialize<HostConfig>(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "approved-extensions.json")), Protocol.Json) ?? throw new InvalidDataException();
       // The caller must be listed in approved-extensions.json and also match the Chrome extension
       // origin form; failing either check ends the run. A second argument may only be the parent
       // window number.
       if (args.Length is < 1 or > 2 || !cfg.AllowedOrigins.Contains(args[0], StringComparer.Ordinal) || !Regex.IsMatch(args[0], "^chrome-extension://[a-p]{32}/$")) throw new InvalidDataException();
       if (args.Length == 2 && !Regex.IsMatch(args[1], "^--parent-window=[0-9]+$")) throw new InvalidDataException();
       using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(8));
-      var request = PortalLocalInfo.Protocol.Parse(await PortalLocalInfo.Protocol.Read(Console.OpenStandardInput(), deadline.Token));
-      await PortalLocalInfo.Protocol.Write(Console.OpenStandardOutput(), new { schemaVersion = 1, requestId = request.RequestId, state = "ready", data = await Collect() }, deadline.Token);
+      var request = Protocol.Parse(await Protocol.Read(Console.OpenStandardInput(), deadline.Token));
+      await Protocol.Write(Console.OpenStandardOutput(), new { schemaVersion = 1, requestId = request.RequestId, state = "ready", data = await Collect() }, deadline.Token);
     }
     catch {Console.Error.WriteLine("local-info-query-failed; details-redacted"); Environment.ExitCode = 20;}
   }
@@ -30,12 +31,12 @@ static class Program
   internal static async Task<Dictionary<string, object?>> Collect()
   {
     // Awaited only after the computer read, so any work started here overlaps with it.
-    var volumes = PortalLocalInfo.VolumeReader.Read();
-    var extra = PortalLocalInfo.ExtraReader.Read();
-    var computer = PortalLocalInfo.ComputerReader.Read() with { CollectorVersion = typeof(PortalLocalInfo.ComputerReader).Assembly.GetName().Version!.ToString(3) };
+    var volumes = VolumeReader.Read();
+    var extra = ExtraReader.Read();
+    var computer = ComputerReader.Read() with { CollectorVersion = typeof(ComputerReader).Assembly.GetName().Version!.ToString(3) };
     // Round-trips through JSON so the computer fields take the protocol's naming and the two extra
     // keys can be added.
-    var data = JsonSerializer.Deserialize<Dictionary<string, object?>>(JsonSerializer.Serialize(computer, PortalLocalInfo.Protocol.Json), PortalLocalInfo.Protocol.Json)!;
+    var data = JsonSerializer.Deserialize<Dictionary<string, object?>>(JsonSerializer.Serialize(computer, Protocol.Json), Protocol.Json)!;
     data["extraInfo"] = await extra;
     data["fixedVolumes"] = await volumes;
     return data;
