@@ -118,7 +118,7 @@ namespace PortalSetup {
         /// e.Directory always ends with a separator while MSI may return it without one, so
         /// trailing separators and case are ignored.
         /// </summary>
-        private static bool SameDirectory(string a,string b) { string left=a.TrimEnd('\\','/'); return string.Equals(left,b.TrimEnd('\\','/'),StringComparison.OrdinalIgnoreCase); }
+        private static bool SameDirectory(string a,string b) { return string.Equals(a.TrimEnd('\\','/'),b.TrimEnd('\\','/'),StringComparison.OrdinalIgnoreCase); }
         /// <summary>
         /// Files are validated again on every call, not just trusted from their READY status.
         /// </summary>
