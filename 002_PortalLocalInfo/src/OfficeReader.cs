@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using System.Reflection.PortableExecutable;
 using IOPath=System.IO.Path;
 namespace PortalLocalInfo;
 public sealed record OfficeProduct(string Name,string Version,string Architecture,string Kind,string Source);
@@ -41,8 +42,8 @@ static OfficeFile Probe(string dir){
  if(dir=="")return Unknown;
  var program=new[]{"",@"root\Office16","Office16"}.SelectMany(sub=>new[]{"WINWORD.EXE","EXCEL.EXE","POWERPNT.EXE","OUTLOOK.EXE"}.Select(exe=>IOPath.Combine(dir,sub,exe))).FirstOrDefault(File.Exists);
  if(program is null)return Unknown;
- using var pe=new System.Reflection.PortableExecutable.PEReader(File.OpenRead(program));
- return new(System.Diagnostics.FileVersionInfo.GetVersionInfo(program).FileVersion??"unknown",pe.PEHeaders.CoffHeader.Machine switch{System.Reflection.PortableExecutable.Machine.Amd64=>"x64",System.Reflection.PortableExecutable.Machine.I386=>"x86",_=>"unknown"});
+ using var pe=new PEReader(File.OpenRead(program));
+ return new(System.Diagnostics.FileVersionInfo.GetVersionInfo(program).FileVersion??"unknown",pe.PEHeaders.CoffHeader.Machine switch{Machine.Amd64=>"x64",Machine.I386=>"x86",_=>"unknown"});
 }
 /// <summary>
 /// A Click-to-Run product is an id that both the configuration and the inventory hold; each MSI
